@@ -57,25 +57,25 @@ internal static class Installer
             using (Stream payload = Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("payload.zip"))
             using (ZipArchive archive = new ZipArchive(payload, ZipArchiveMode.Read))
-                foreach (ZipArchiveEntry item in archive.Entries)
+                foreach (ZipArchiveEntry entry in archive.Entries)
                 {
-                    string permanent = Path.Combine(target, "versions", Version, item.FullName);
+                    string permanent = Path.Combine(target, "versions", Version, entry.FullName);
                     if (permanent.Length >= 260 && (
                         permanent.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ||
                         permanent.EndsWith(".pyd", StringComparison.OrdinalIgnoreCase)))
                         throw new Exception(
                             "Choose a shorter installation folder. Qt requires library paths shorter than 260 characters.");
-                    string path = Path.GetFullPath(Path.Combine(staging, item.FullName));
+                    string path = Path.GetFullPath(Path.Combine(staging, entry.FullName));
                     if (!path.StartsWith(
                         staging + Path.DirectorySeparatorChar,
                         StringComparison.OrdinalIgnoreCase))
                         throw new Exception("Invalid package path.");
-                    if (item.FullName.EndsWith("/"))
+                    if (entry.FullName.EndsWith("/"))
                         Directory.CreateDirectory(path);
                     else
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(path));
-                        item.ExtractToFile(path);
+                        entry.ExtractToFile(path);
                     }
                 }
             if (!File.Exists(Path.Combine(staging, "LeoHook.exe")))
